@@ -7,6 +7,8 @@ using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
+[assembly: MelonInfo(typeof(WeihnachtsHauptmenue.WeihnachtsMod), "WeihnachtsHauptmenue", "1.0.0", null)]
+
 namespace WeihnachtsHauptmenue;
 
 public sealed class WeihnachtsMod : MelonMod
