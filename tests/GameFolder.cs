@@ -1,3 +1,4 @@
+using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using WeihnachtsHauptmenue.Example;
@@ -38,6 +39,9 @@ public abstract class GameFolder : IDisposable
 
     protected static IEnumerable<GameObject> Live() =>
         SceneManager.GetActiveScene().GetRootGameObjects().SelectMany(root => Below(root.transform));
+
+    protected static string[] Texts() =>
+        Live().Select(o => o.GetComponent<TMP_Text>()?.text).OfType<string>().ToArray();
 
     private static IEnumerable<GameObject> Below(Transform node) =>
         Enumerable.Range(0, node.childCount).SelectMany(i => Below(node.GetChild(i))).Prepend(node.gameObject);

@@ -1,5 +1,4 @@
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using WeihnachtsHauptmenue.Example;
@@ -9,9 +8,6 @@ namespace WeihnachtsHauptmenue.Tests;
 
 public sealed class MenuTests : GameFolder
 {
-    private static string[] Texts() =>
-        Live().Select(o => o.GetComponent<TMP_Text>()?.text).OfType<string>().ToArray();
-
     [Fact]
     public void DefaultsApplyWithoutSavedPreferences()
     {
