@@ -60,17 +60,20 @@ public static class MelonPreferences
 public sealed class MelonPreferences_Category
 {
     private readonly string identifier;
+    private readonly TomlTable? saved;
     private readonly Dictionary<string, Func<TomlValue>> entries = new();
 
-    internal MelonPreferences_Category(string identifier) => this.identifier = identifier;
+    internal MelonPreferences_Category(string identifier)
+    {
+        this.identifier = identifier;
+        saved = MelonPreferences.Load().TryGetValue(identifier, out TomlValue? table) ? table as TomlTable : null;
+    }
 
     // An entry starts with the value saved for it, else with its default.
     public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value)
     {
         var entry = new MelonPreferences_Entry<T> { Value = default_value };
-        TomlDocument file = MelonPreferences.Load();
-        if (file.TryGetValue(this.identifier, out TomlValue? table) && table is TomlTable saved &&
-            saved.TryGetValue(identifier, out TomlValue? value))
+        if (saved != null && saved.TryGetValue(identifier, out TomlValue? value))
             entry.Value = TomletMain.To<T>(value);
         entries[identifier] = () => TomletMain.ValueFrom(entry.Value!);
         return entry;

@@ -20,8 +20,7 @@ public static class SceneManager
 
     public static void LoadScene(string sceneName)
     {
-        Scene old = active;
+        if (active.name != "") sceneUnloaded?.Invoke(active);
         active = new(sceneName);
-        if (old.name != "") sceneUnloaded?.Invoke(old);
     }
 }

@@ -153,17 +153,20 @@ public sealed class AudioClip : Object
     // Refuses data that doesn't fit into the clip from the offset on.
     public bool SetData(Il2CppStructArray<float> values, int offsetSamples)
     {
-        if (offsetSamples < 0 || values.Length + offsetSamples * channels > data.Length) return false;
+        if (!Fits(values, offsetSamples)) return false;
         values.Items.CopyTo(data, offsetSamples * channels);
         return true;
     }
 
     public bool GetData(Il2CppStructArray<float> values, int offsetSamples)
     {
-        if (offsetSamples < 0 || values.Length + offsetSamples * channels > data.Length) return false;
+        if (!Fits(values, offsetSamples)) return false;
         Array.Copy(data, offsetSamples * channels, values.Items, 0, values.Length);
         return true;
     }
+
+    private bool Fits(Il2CppStructArray<float> values, int offsetSamples) =>
+        offsetSamples >= 0 && values.Length + offsetSamples * channels <= data.Length;
 }
 
 public sealed class AudioSource : Component
