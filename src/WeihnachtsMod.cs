@@ -369,8 +369,7 @@ internal sealed class WinterMenu : IDisposable
 
     private void DrawTree(Transform screen)
     {
-        var center = new Vector2(0f, 0f);
-        RectTransform tree = Place(screen, "Weihnachtsbaum", center, new Vector2(190, 132), Vector2.zero);
+        RectTransform tree = Place(screen, "Weihnachtsbaum", Vector2.zero, new Vector2(190, 132), Vector2.zero);
         Plate(tree, "Stamm", new Vector2(.5f, .5f), new Vector2(0, 17), new Vector2(21, 33),
               new Color(.44f, .24f, .14f));
         // Layers are built from the bottom up, because later siblings draw on top. Each layer is
