@@ -337,7 +337,7 @@ internal sealed class WinterMenu : IDisposable
             Image track = Plate(music.transform, "Lautstärke", new Vector2(.5f, .5f), new Vector2(-39, -18),
                                 new Vector2(219, 28), new Color(1, 1, 1, .10f));
             // Plate turns raycasting off, so it is turned back on here; otherwise the slider would
-            // get no clicks. The toggle at 318 works the same way.
+            // get no clicks. The mute toggle below works the same way.
             track.raycastTarget = true;
             RectTransform area = Place(track.transform, "Reglerbereich", new Vector2(.5f, .5f), Vector2.zero,
                                        new Vector2(195, 28));
