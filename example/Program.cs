@@ -13,7 +13,7 @@ namespace WeihnachtsHauptmenue.Example;
 
 public sealed class Game : IDisposable
 {
-    private const float Frame = 1f / 60;
+    public const float Frame = 1f / 60;
     private readonly MelonMod mod;
     private bool running = true;
 

@@ -29,11 +29,9 @@ public abstract class GameFolder : IDisposable
     {
         var game = new Game();
         game.LoadScene(Menu);
-        game.Wait(Frame);
+        game.Wait(Game.Frame);
         return game;
     }
-
-    protected const float Frame = 1f / 60;
 
     protected static AudioSource Music => GameObject.Find("WeihnachtsHauptmenue.Audio")!.GetComponent<AudioSource>()!;
 

@@ -21,7 +21,7 @@ public sealed class LocalMp3Tests : GameFolder
         WriteMp3(SilentMp3());
         using Game game = EnterMenu();
         Assert.DoesNotContain("Menümusik:", Log.ToString());
-        game.Wait(Frame);
+        game.Wait(Game.Frame);
         Assert.Equal(("weihnachtsmusik.mp3", 11520, 44100), (Music.clip!.name, Music.clip.samples, Music.clip.frequency));
         Assert.True(Music.isPlaying && Music.loop);
         Assert.Contains("Menümusik: weihnachtsmusik.mp3 | 0.3 s | aktiv=True | Loop=True", Log.ToString());
@@ -32,7 +32,7 @@ public sealed class LocalMp3Tests : GameFolder
     {
         WriteMp3("kein MP3"u8.ToArray());
         using Game game = EnterMenu();
-        game.Wait(Frame);
+        game.Wait(Game.Frame);
         Assert.Contains("[Warning] Lokale MP3: ", Log.ToString());
         Assert.Equal("Winterlichter", Music.clip!.name);
     }

@@ -25,7 +25,7 @@ public sealed class MenuTests : GameFolder
         using var game = new Game();
         game.LoadScene(Menu);
         Assert.Null(GameObject.Find("WeihnachtsHauptmenue.Canvas"));
-        game.Wait(Frame);
+        game.Wait(Game.Frame);
         GameObject canvas = GameObject.Find("WeihnachtsHauptmenue.Canvas")!;
         Assert.Equal(28000, canvas.GetComponent<Canvas>()!.sortingOrder);
         Assert.Equal(new Vector2(1920, 1080), canvas.GetComponent<CanvasScaler>()!.referenceResolution);
@@ -79,7 +79,7 @@ public sealed class MenuTests : GameFolder
         Assert.Empty(Live());
         Assert.Contains("Weihnachtsmenü und Menümusik beendet.", Log.ToString());
         game.LoadScene(Menu);
-        game.Wait(Frame);
+        game.Wait(Game.Frame);
         Assert.NotSame(music, Music);
         Assert.True(Music.isPlaying);
         Assert.NotNull(GameObject.Find("WeihnachtsHauptmenue.Canvas"));

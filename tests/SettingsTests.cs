@@ -12,7 +12,7 @@ public sealed class SettingsTests : GameFolder
     {
         using Game game = EnterMenu();
         game.MoveVolume(0.6f);
-        game.Wait(Frame);
+        game.Wait(Game.Frame);
         Assert.Equal(0.6f, Music.volume);
     }
 
@@ -37,7 +37,7 @@ public sealed class SettingsTests : GameFolder
     {
         using Game game = EnterMenu();
         game.MoveVolume(0.25f);
-        game.Wait(Frame);
+        game.Wait(Game.Frame);
         game.LoadScene("Titel");
         Assert.Contains("Volume = 0.25", Saved);
     }
